@@ -77,12 +77,9 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            T value = _read.TryGetValue(section + "." + key, out string text) ? (T)ConfigEntryBase.Parse(typeof(T), text) : defaultValue;
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, value, description);
             _entries.Add(entry);
-            if (_read.TryGetValue(section + "." + key, out string text))
-            {
-                entry.SetSerializedValue(text);
-            }
             Save();
             return entry;
         }
@@ -131,19 +128,21 @@ namespace BepInEx.Configuration
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
 
         /// <summary>Reads bool, int, float (invariant culture), string and enum values; setting saves the file.</summary>
-        public void SetSerializedValue(string text) => BoxedValue = SettingType.IsEnum
-            ? Enum.Parse(SettingType, text, true)
-            : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
+        public void SetSerializedValue(string text) => BoxedValue = Parse(SettingType, text);
+
+        internal static object Parse(Type type, string text) => type.IsEnum
+            ? Enum.Parse(type, text, true)
+            : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile configFile, string section, string key, T value, string description)
             : base(configFile, section, key, description)
         {
-            _value = defaultValue;
+            _value = value;
         }
 
         public T Value
