@@ -371,7 +371,7 @@ namespace LivePOV
                 // fit in one column: with margin 20, spacing 10 and height 180, floor((1080 - 40 +
                 // 10) / 190) = 5. Panels fill each column downward from the top-right corner, then
                 // start a new column to the left. At least 1 always fits.
-                int usableHeight = Mathf.Max(1, Mathf.FloorToInt((1080f - margin * 2f + spacing) / (height + spacing)));
+                int panelsPerColumn = Mathf.Max(1, Mathf.FloorToInt((1080f - margin * 2f + spacing) / (height + spacing)));
                 for (int index = 0; index < count; index++)
                 {
                     if (!_feeds.TryGetValue(_orderedIds[index], out PovFeed feed))
@@ -379,8 +379,8 @@ namespace LivePOV
                         continue;
                     }
 
-                    int column = index / usableHeight;
-                    int row = index % usableHeight;
+                    int column = index / panelsPerColumn;
+                    int row = index % panelsPerColumn;
                     feed.Panel.anchorMin = new Vector2(1f, 1f);
                     feed.Panel.anchorMax = new Vector2(1f, 1f);
                     feed.Panel.pivot = new Vector2(1f, 1f);
@@ -395,7 +395,7 @@ namespace LivePOV
 
             // How many panels fit in one row: with margin 20, spacing 10 and width 320,
             // floor((1920 - 40 + 10) / 330) = 5. Extra panels wrap to new rows below.
-            int usableWidth = Mathf.Max(1, Mathf.FloorToInt((1920f - margin * 2f + spacing) / (width + spacing)));
+            int panelsPerRow = Mathf.Max(1, Mathf.FloorToInt((1920f - margin * 2f + spacing) / (width + spacing)));
             for (int index = 0; index < count; index++)
             {
                 if (!_feeds.TryGetValue(_orderedIds[index], out PovFeed f))
@@ -403,11 +403,11 @@ namespace LivePOV
                     continue;
                 }
 
-                int row = index / usableWidth;
-                int column = index % usableWidth;
-                int rowStart = row * usableWidth;
+                int row = index / panelsPerRow;
+                int column = index % panelsPerRow;
+                int rowStart = row * panelsPerRow;
                 int remainingInRow = count - rowStart;
-                int visibleInRow = Mathf.Min(usableWidth, remainingInRow);
+                int visibleInRow = Mathf.Min(panelsPerRow, remainingInRow);
                 // Centres each row on the top anchor, with the last row using only its own panel
                 // count. With 3 panels of width 320 and spacing 10, -(960 + 20) / 2 + 160 = -330,
                 // so the centres land at -330, 0 and 330.
