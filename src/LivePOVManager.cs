@@ -398,7 +398,7 @@ namespace LivePOV
             int panelsPerRow = Mathf.Max(1, Mathf.FloorToInt((1920f - margin * 2f + spacing) / (width + spacing)));
             for (int index = 0; index < count; index++)
             {
-                if (!_feeds.TryGetValue(_orderedIds[index], out PovFeed f))
+                if (!_feeds.TryGetValue(_orderedIds[index], out PovFeed feed))
                 {
                     continue;
                 }
@@ -413,11 +413,11 @@ namespace LivePOV
                 // so the centres land at -330, 0 and 330.
                 float rowOffset = -(visibleInRow * width + Mathf.Max(0, visibleInRow - 1) * spacing) * 0.5f + width * 0.5f;
 
-                f.Panel.anchorMin = new Vector2(0.5f, 1f);
-                f.Panel.anchorMax = new Vector2(0.5f, 1f);
-                f.Panel.pivot = new Vector2(0.5f, 1f);
-                f.Panel.sizeDelta = new Vector2(width, height);
-                f.Panel.anchoredPosition = new Vector2(
+                feed.Panel.anchorMin = new Vector2(0.5f, 1f);
+                feed.Panel.anchorMax = new Vector2(0.5f, 1f);
+                feed.Panel.pivot = new Vector2(0.5f, 1f);
+                feed.Panel.sizeDelta = new Vector2(width, height);
+                feed.Panel.anchoredPosition = new Vector2(
                     rowOffset + column * (width + spacing),
                     -margin - row * (height + spacing));
             }
